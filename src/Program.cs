@@ -270,14 +270,16 @@ static class Program {
         try {
             // Set explicitly because .NET Framework 4.5 does not enable TLS 1.2 by default.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            // The directory's base address; MIIA_DIRECTORIO points the lookup at another one.
+            string directory = Environment.GetEnvironmentVariable("MIIA_DIRECTORIO") ?? "https://" + HOST;
             using (WebClient web = new WebClient()) {
                 web.Encoding = Encoding.UTF8;
-                string json = web.DownloadString("https://" + HOST + "/api/app/isp/" + code);
+                string json = web.DownloadString(directory + "/api/app/isp/" + code);
                 Match m = Regex.Match(json, "\"appUrl\"\\s*:\\s*\"(https://[^\"]+)\"");
                 // A response without an https appUrl falls back to the directory's own /a/ page
                 // for the code; "\/" is the JSON escape for '/'.
                 return m.Success ? m.Groups[1].Value.Replace(@"\/", "/")
-                                 : "https://" + HOST + "/a/" + code;
+                                 : directory + "/a/" + code;
             }
         } catch (WebException ex) {
             HttpWebResponse r = ex.Response as HttpWebResponse;

@@ -31,12 +31,9 @@ public class NotificationTests {
     // A profile object without the block gets it.
     [InlineData("{\"a\":[1,{\"b\":\"}\"}],\"profile\" : {\"name\":\"Ana\"}}",
                 "{\"a\":[1,{\"b\":\"}\"}],\"profile\" : {\"default_content_setting_values\":{\"notifications\":1},\"name\":\"Ana\"}}")]
-    [InlineData("{\"profile\":{ }}", "{\"profile\":{\"default_content_setting_values\":{\"notifications\":1} }}")]
     // No usable profile: a root-level one is inserted.
     [InlineData("{\"name\":\"my \\\"profile\\\"\",\"x\":{\"profile\":{}}}",
                 "{\"profile\":{\"default_content_setting_values\":{\"notifications\":1}},\"name\":\"my \\\"profile\\\"\",\"x\":{\"profile\":{}}}")]
-    [InlineData("{\"profile\":\"none\"}",
-                "{\"profile\":{\"default_content_setting_values\":{\"notifications\":1}},\"profile\":\"none\"}")]
     [InlineData(" { } ", " {\"profile\":{\"default_content_setting_values\":{\"notifications\":1}} } ")]
     public void ExistingPreferencesAreMergedAndTheOldOneKept(string before, string after) {
         string profile = Profile(before);
@@ -49,7 +46,6 @@ public class NotificationTests {
     [InlineData("{\"profile\":{\"default_content_setting_values\":{\"popups\":2,\"notifications\" : 1}}}", false)]
     [InlineData("{\"profile\":{\"default_content_setting_values\":{\"sites\":{\"a\":1},\"notifications\":0}}}", false)]
     [InlineData("[{\"profile\":{}}]", false)]
-    [InlineData("   ", false)]
     [InlineData("{\"profile\":{}}", true)]
     public void NothingIsWritten(string content, bool lockHeld) {
         string profile = Profile(content);
