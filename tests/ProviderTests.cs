@@ -16,12 +16,13 @@ public class DirectoryStub : IDisposable {
     readonly Process server;
 
     public DirectoryStub() {
-        Url = "http://127.0.0.1:" + FreePort();
+        int port = FreePort();
+        Url = "http://127.0.0.1:" + port;
         server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"",
-            Path.Combine(Harness.Root, "stubs", "directorio.py"), Url.Split(':')[2],
+            Path.Combine(Harness.Root, "stubs", "directorio.py"), port,
             Path.Combine(Harness.Root, "stubs", "proveedores.txt"))) { UseShellExecute = false, RedirectStandardError = true });
         for (int i = 0; i < 100; i++) {
-            try { using (new TcpClient("127.0.0.1", int.Parse(Url.Split(':')[2]))) return; }
+            try { using (new TcpClient("127.0.0.1", port)) return; }
             catch (SocketException) { Thread.Sleep(100); }
         }
         throw new Exception("The directory stand-in did not start.");
