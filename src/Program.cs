@@ -59,10 +59,10 @@ static class Program {
             string profile = Path.Combine(userFolder, "perfil");
             // Runs before launch so the browser reads the updated Preferences when it starts.
             AllowNotifications(profile);
-            string args2 = "--app=" + appUrl
-                         +  " --user-data-dir=\"" + profile + "\""
-                         +  " --no-first-run --no-default-browser-check --start-maximized";
-            ProcessStartInfo psi = new ProcessStartInfo(browser, args2);
+            string browserArgs = "--app=" + appUrl
+                               +  " --user-data-dir=\"" + profile + "\""
+                               +  " --no-first-run --no-default-browser-check --start-maximized";
+            ProcessStartInfo psi = new ProcessStartInfo(browser, browserArgs);
             psi.UseShellExecute = false;
             Process.Start(psi);
         } catch (Exception ex) {
