@@ -31,8 +31,8 @@ static class Program {
             string providerFile = Path.Combine(userFolder, "proveedor.txt");
             string url = File.Exists(providerFile) ? File.ReadAllText(providerFile).Trim() : "";
 
-            // Holding Shift at launch or passing --cambiar reopens the provider prompt, prefilled
-            // path aside, even when a URL is saved.
+            // Holding Shift at launch or passing --cambiar reopens the provider prompt, left empty,
+            // even when a URL is saved.
             bool change = (Control.ModifierKeys & Keys.Shift) == Keys.Shift
                        || Array.IndexOf(args, "--cambiar") >= 0;
             if (url == "" || change) {
@@ -109,7 +109,7 @@ static class Program {
         if (m.Success) {
             int start = m.Index + m.Length;
             // Only a flat block is handled: the first '}' after the opening brace is taken as its
-            // end, which is why line 99 gives up if a '{' appears before it.
+            // end, which is why the check below gives up if a '{' appears before it.
             int end = s.IndexOf('}', start);
             if (end < 0) return null;
             string vals = s.Substring(start, end - start);
