@@ -29,5 +29,8 @@ class Directory(http.server.BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
+    def log_message(self, format, *args):
+        pass  # no request log, so a caller need not read stderr
+
 
 http.server.ThreadingHTTPServer(("127.0.0.1", port), Directory).serve_forever()

@@ -20,7 +20,7 @@ public class DirectoryStub : IDisposable {
         Url = "http://127.0.0.1:" + port;
         server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"",
             Path.Combine(Harness.Root, "stubs", "directorio.py"), port,
-            Path.Combine(Harness.Root, "stubs", "proveedores.txt"))) { UseShellExecute = false, RedirectStandardError = true });
+            Path.Combine(Harness.Root, "stubs", "proveedores.txt"))) { UseShellExecute = false });
         for (int i = 0; i < 100; i++) {
             try { using (new TcpClient("127.0.0.1", port)) return; }
             catch (SocketException) { Thread.Sleep(100); }
